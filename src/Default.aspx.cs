@@ -43,7 +43,7 @@ namespace ApplicationUpdate
             XDocument doc_server = XDocument.Load(HttpContext.Current.Request.MapPath("~/dbCredential.xml"));
             string dataSource_server = doc_server.Descendants(constring).FirstOrDefault().Value.Trim();
             System.Data.SqlClient.SqlConnectionStringBuilder scsb_Server = new System.Data.SqlClient.SqlConnectionStringBuilder(dataSource_server);
-            string connection = dataSource_server + ";Connect Timeout=9000000";
+            string connection = dataSource_server + ";Connect Timeout=2147483";
             return new SqlConnection(connection);
         }      
         private SqlConnection getConnectionLocal()
@@ -52,7 +52,7 @@ namespace ApplicationUpdate
             XDocument doc = XDocument.Load(HttpContext.Current.Request.MapPath("~/dbCredential.xml"));
             string dataSource = doc.Descendants(constring).FirstOrDefault().Value.Trim();
             System.Data.SqlClient.SqlConnectionStringBuilder scsb = new System.Data.SqlClient.SqlConnectionStringBuilder(dataSource);
-            string connection = dataSource + ";Connect Timeout=9000000";
+            string connection = dataSource + ";Connect Timeout=2147483";
             return new SqlConnection(connection);
         }
         #endregion

@@ -1,0 +1,1 @@
+<%@ Application Inherits="ApplicationUpdate.Global" Language="C#" %>
