@@ -178,7 +178,7 @@ namespace ApplicationUpdate
             {
                 InsertVersionInLocalFromRemote();
                 UpdateApplication();
-                
+                Updatedll();
                 if (Convert.ToInt32(ViewState["ErrorCheck"]) != 0)
                 {
 
@@ -386,7 +386,7 @@ namespace ApplicationUpdate
                 {
                     if (clientCon.State == ConnectionState.Closed)
                         clientCon.Open();
-                    string script = File.ReadAllText(Server.MapPath("\\RemoteSql\\myScript.sql"));
+                    string script = File.ReadAllText(Server.MapPath("RemoteSql\\myScript.sql"));
                     srv.ConnectionContext.BeginTransaction();
                     srv.ConnectionContext.ExecuteNonQuery(script);
                     srv.ConnectionContext.CommitTransaction();
