@@ -21,5 +21,5 @@ fastcgi-mono-server4 /applications=/:"$PWD/src/" /socket=tcp:127.0.0.1:"$FASTCGI
 echo $! > $run/fastcgi.pid
 sed -e "s|WEB_PORT|$WEB_PORT|; s|FASTCGI_PORT|$FASTCGI_PORT|; s|SITE|$PWD/src|" nginx.conf > $run/nginx.conf
 nginx -p $run -c $run/nginx.conf
-curl -sf --retry 30 --retry-connrefused --retry-delay 2 -o /dev/null "http://127.0.0.1:$WEB_PORT/Error.aspx"
+curl -sf --retry 30 --retry-connrefused --retry-delay 2 -o /dev/null "http://127.0.0.1:$WEB_PORT/Default.aspx"
 echo "ApplicationUpdate: http://127.0.0.1:$WEB_PORT/Default.aspx"
