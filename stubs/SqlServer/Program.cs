@@ -13,6 +13,7 @@ namespace SqlServerStandIn;
 public class Session
 {
     private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+    private static readonly object SchemaLock = new object();
     private readonly Stream stream;
     private readonly MemoryStream reply = new MemoryStream();
     private readonly BinaryWriter w;
@@ -69,7 +70,7 @@ public class Session
                         Rpc();
                     }
                 }
-                catch (Exception e) when (type == 0x01 || type == 0x03)
+                catch (Exception e) when (type != 0x12)
                 {
                     Token(0xAA, () =>
                     {
@@ -87,7 +88,7 @@ public class Session
                 Send();
             }
         }
-        catch (Exception e) when (e is EndOfStreamException || e is IOException)
+        catch (IOException)
         {
         }
         finally
@@ -133,7 +134,7 @@ public class Session
     {
         int size = BitConverter.ToInt32(request, 8);
         string database = Encoding.Unicode.GetString(request, BitConverter.ToUInt16(request, 68), 2 * BitConverter.ToUInt16(request, 70));
-        lock (Collation)
+        lock (SchemaLock)
         {
             bool isNew = !File.Exists(database + ".db");
             db = new SqliteConnection("Data Source=" + database + ".db");
@@ -157,13 +158,15 @@ public class Session
     private void Rpc()
     {
         pos = BitConverter.ToInt32(request, 0);
-        string name = Encoding.Unicode.GetString(request, pos + 2, 2 * U16());
-        pos += name.Length * 2 + 2;
+        int length = U16();
+        string name = Encoding.Unicode.GetString(request, pos, 2 * length);
+        pos += 2 * length + 2;
         var command = db.CreateCommand();
         while (pos < request.Length)
         {
+            // Name, status flags, TYPE_INFO, value.
             string parameter = Encoding.Unicode.GetString(request, pos + 1, 2 * request[pos]);
-            pos += parameter.Length * 2 + 2;
+            pos += 2 * parameter.Length + 2;
             command.Parameters.AddWithValue(parameter, ReadValue(ReadType(), parameter) ?? DBNull.Value);
         }
         var procedures = new List<(string Condition, string Body)>();
