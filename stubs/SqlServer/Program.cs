@@ -226,6 +226,7 @@ public class Session
             pos += type == 0xA5 || type == 0xAD ? 0 : 5;
             return new TypeInfo(type, size, null);
         }
+        // A table-valued parameter: database, schema and type names, then each column's metadata and an end token.
         var columns = new List<TypeInfo>();
         for (int i = 0; i < 3; i++)
         {
