@@ -319,19 +319,19 @@ public class Session
                 reader.GetValues(values);
                 rows.Add(values);
             }
-            var types = new char[reader.FieldCount];
+            var types = new byte[reader.FieldCount];
             w.Write((byte)0x81);
             w.Write((ushort)types.Length);
             for (int i = 0; i < types.Length; i++)
             {
                 object sample = rows.Select(r => r[i]).FirstOrDefault(v => v is not DBNull);
                 string declared = reader.GetDataTypeName(i).ToUpperInvariant();
-                types[i] = sample is long || sample == null && declared.Contains("INT") ? 'i'
-                    : sample is byte[] || sample == null && declared == "BLOB" ? 'b' : 's';
+                types[i] = sample is long || sample == null && declared.Contains("INT") ? (byte)0x26
+                    : sample is byte[] || sample == null && declared == "BLOB" ? (byte)0xA5 : (byte)0xE7;
                 w.Write(0);
                 w.Write((ushort)1);
-                w.Write(types[i] == 'i' ? (byte)0x26 : types[i] == 'b' ? (byte)0xA5 : (byte)0xE7);
-                if (types[i] == 'i')
+                w.Write(types[i]);
+                if (types[i] == 0x26)
                 {
                     w.Write((byte)4);
                 }
@@ -339,7 +339,7 @@ public class Session
                 {
                     w.Write((ushort)0xFFFF);
                 }
-                if (types[i] == 's')
+                if (types[i] == 0xE7)
                 {
                     w.Write(Collation);
                 }
@@ -350,7 +350,7 @@ public class Session
                 w.Write((byte)0xD1);
                 for (int i = 0; i < row.Length; i++)
                 {
-                    if (types[i] == 'i')
+                    if (types[i] == 0x26)
                     {
                         w.Write(row[i] is DBNull ? (byte)0 : (byte)4);
                         if (row[i] is not DBNull)
@@ -365,6 +365,7 @@ public class Session
                     else
                     {
                         byte[] bytes = row[i] as byte[] ?? Encoding.Unicode.GetBytes(Convert.ToString(row[i], System.Globalization.CultureInfo.InvariantCulture));
+                        // PLP: the total length, one chunk, and a zero-length chunk that ends it (the same one when empty).
                         w.Write((long)bytes.Length);
                         w.Write(bytes.Length);
                         w.Write(bytes);
