@@ -68,9 +68,7 @@ namespace ApplicationUpdate.Tests
 
             int scriptError = page.IndexOf("alert('Error On Script plz....Contact On Contoso Support')");
             Assert.InRange(scriptError, 0, page.IndexOf("alert('Contact on Contoso Support Some Problem on Updation..!!!')"));
-            Assert.Equal(0L, Sql("gs_new", "SELECT COUNT(*) FROM sqlite_master WHERE name = 'Notes'"));
-            Assert.False(Directory.Exists(Path.Combine(AppPath, "GUI")));
-            Assert.Equal(1L, Sql("gs_new", "SELECT clientversionno FROM Client"));
+            AssertNothingApplied();
             Assert.Contains("class=\"clientversionno\">1<", page);
         }
 
@@ -82,9 +80,7 @@ namespace ApplicationUpdate.Tests
             await Update();
 
             Assert.Contains("Error on downloading Dll", File.ReadAllText(ResultTxt));
-            Assert.Equal(0L, Sql("gs_new", "SELECT COUNT(*) FROM sqlite_master WHERE name = 'Notes'"));
-            Assert.False(Directory.Exists(Path.Combine(AppPath, "GUI")));
-            Assert.Equal(1L, Sql("gs_new", "SELECT clientversionno FROM Client"));
+            AssertNothingApplied();
         }
 
         [Fact]
@@ -118,6 +114,13 @@ namespace ApplicationUpdate.Tests
             {
                 Directory.Delete(AppPath, true);
             }
+        }
+
+        private static void AssertNothingApplied()
+        {
+            Assert.Equal(0L, Sql("gs_new", "SELECT COUNT(*) FROM sqlite_master WHERE name = 'Notes'"));
+            Assert.False(Directory.Exists(Path.Combine(AppPath, "GUI")));
+            Assert.Equal(1L, Sql("gs_new", "SELECT clientversionno FROM Client"));
         }
 
         private async Task<string> Update()
