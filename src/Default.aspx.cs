@@ -19,7 +19,7 @@ namespace ApplicationUpdate
         {
             if (!IsPostBack)
             {
-                Session["FilePathTable"] = null;
+                Session["MyDataTable"] = null;
                 ViewState["ErrorCheck"] = 0;
                 if (File.Exists(Server.MapPath("RemoteSql\\myScript.sql")))
                 {
@@ -103,10 +103,11 @@ namespace ApplicationUpdate
             if (ds.Rows.Count > 0)
             {
                     // Insert On Local Server
+                    SqlConnection con1 = null;
                     try
                     {
                         SqlParameter param = new SqlParameter(); ;
-                        SqlConnection con1 = getConnectionLocal();
+                        con1 = getConnectionLocal();
                         if (con1.State == ConnectionState.Closed)
                             con1.Open();
                         SqlCommand comm = new SqlCommand("[Usp_Scriptinsert]", con1);
@@ -123,8 +124,8 @@ namespace ApplicationUpdate
                         }
                         else
                         {
+                            ViewState["ErrorCheck"] = Convert.ToInt32(ViewState["ErrorCheck"]) + 1;
                             ScriptManager.RegisterStartupScript(this, this.GetType(), Guid.NewGuid().ToString(), "alert('Data Not Transfer...Please Try Again!!!(May be Internet Connection Lost With Server)');", true);
-                           
                         }
                         con1.Close();
 
@@ -132,11 +133,13 @@ namespace ApplicationUpdate
                     }
                     catch (Exception ex)
                     {
+                        ViewState["ErrorCheck"] = Convert.ToInt32(ViewState["ErrorCheck"]) + 1;
                         ScriptManager.RegisterStartupScript(this, this.GetType(), Guid.NewGuid().ToString(), "alert('" + HttpUtility.JavaScriptStringEncode(ex.Message) + "');", true);
                     }
                     finally
                     {
-                        
+                        if (con1 != null)
+                            con1.Close();
                     }                
             }
         }
@@ -198,7 +201,8 @@ namespace ApplicationUpdate
                 }                
             }
             catch (Exception ex)
-            { 
+            {
+                ScriptManager.RegisterStartupScript(this, this.GetType(), Guid.NewGuid().ToString(), "alert('" + HttpUtility.JavaScriptStringEncode(ex.Message) + "');", true);
             }
         }
 
@@ -330,7 +334,7 @@ namespace ApplicationUpdate
             string str1 = doc.Descendants(constring).FirstOrDefault().Value.Trim();
             try
             {
-                if (script.Rows.Count > 0)
+                if (script != null && script.Rows.Count > 0)
                 {
                     foreach (DataRow dr in script.Rows)
                     {
@@ -359,6 +363,7 @@ namespace ApplicationUpdate
             }
             catch (Exception ex)
             {
+                ViewState["ErrorCheck"] = Convert.ToInt32(ViewState["ErrorCheck"]) + 1;
                 fileCreationWithError(ex.Message);
             }
         }       
@@ -380,6 +385,7 @@ namespace ApplicationUpdate
         {
             SqlConnection clientCon = getConnectionLocal();
             Server srv = new Server(new ServerConnection(clientCon));
+            bool transactionBegun = false;
             try
             {
                 if (File.Exists(Server.MapPath("RemoteSql\\myScript.sql")))
@@ -388,6 +394,7 @@ namespace ApplicationUpdate
                         clientCon.Open();
                     string script = File.ReadAllText(Server.MapPath("RemoteSql\\myScript.sql"));
                     srv.ConnectionContext.BeginTransaction();
+                    transactionBegun = true;
                     srv.ConnectionContext.ExecuteNonQuery(script);
                     srv.ConnectionContext.CommitTransaction();
                     clientCon.Close();
@@ -395,13 +402,14 @@ namespace ApplicationUpdate
             }
             catch (Exception ex)
             {
-                srv.ConnectionContext.RollBackTransaction();
+                if (transactionBegun)
+                    srv.ConnectionContext.RollBackTransaction();
                 ViewState["ErrorCheck"] = Convert.ToInt32(ViewState["ErrorCheck"]) + 1;
                 ScriptManager.RegisterStartupScript(this, this.GetType(), Guid.NewGuid().ToString(), "alert('Error On Script plz....Contact On Contoso Support');", true);
             }
             finally
             {
-                
+                clientCon.Close();
             }
         }
 

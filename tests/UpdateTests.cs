@@ -83,6 +83,53 @@ namespace ApplicationUpdate.Tests
             AssertNothingApplied();
         }
 
+        [Theory]
+        [InlineData("gs_new", "Usp_Scriptinsert")]
+        [InlineData("Vps", "USP_GuiData")]
+        public async Task AFailingStepStopsTheUpdateAndSaysWhy(string database, string procedure)
+        {
+            Release("CREATE TABLE Notes (Note TEXT);");
+            Sql(database, "UPDATE Procedures SET Name = 'Broken' WHERE Name = @name", ("@name", procedure));
+            try
+            {
+                string page = await Update();
+
+                Assert.Contains("alert('Could not find stored procedure \\u0027[" + procedure + "]", page);
+                AssertNothingApplied();
+            }
+            finally
+            {
+                Sql(database, "UPDATE Procedures SET Name = @name WHERE Name = 'Broken'", ("@name", procedure));
+            }
+        }
+
+        [Fact]
+        public async Task AFileThatCannotBeCopiedKeepsTheVersion()
+        {
+            Release("CREATE TABLE Notes (Note TEXT);");
+            Directory.CreateDirectory(AppPath);
+            File.WriteAllText(Path.Combine(AppPath, "GUI"), "");
+
+            string page = await Update();
+
+            Assert.Contains("alert('Contact on Contoso Support Some Problem on Updation..!!!')", page);
+            Assert.Equal(1L, Sql("gs_new", "SELECT clientversionno FROM Client"));
+        }
+
+        // Release 3 brings no files: the page load before its update drops the file table of release 2.
+        [Fact]
+        public async Task AReleaseWithoutFilesAfterAnotherStillUpdates()
+        {
+            Release("CREATE TABLE Notes (Note TEXT);");
+            await Update();
+            Sql("Vps", "INSERT INTO Releases VALUES (3, '2026-09-01', 'INSERT INTO Notes VALUES (''three'');')");
+
+            string page = await Update();
+
+            Assert.Contains("alert('Update Successfully Completed..!!!')", page);
+            Assert.Equal(3L, Sql("gs_new", "SELECT clientversionno FROM Client"));
+        }
+
         [Fact]
         public async Task AFailingRemoteProcedureShowsTheErrorPage()
         {
