@@ -42,7 +42,6 @@ namespace ApplicationUpdate
             string constring = "VpsConnection";
             XDocument doc_server = XDocument.Load(HttpContext.Current.Request.MapPath("~/dbCredential.xml"));
             string dataSource_server = doc_server.Descendants(constring).FirstOrDefault().Value.Trim();
-            System.Data.SqlClient.SqlConnectionStringBuilder scsb_Server = new System.Data.SqlClient.SqlConnectionStringBuilder(dataSource_server);
             string connection = dataSource_server + ";Connect Timeout=2147483";
             return new SqlConnection(connection);
         }      
@@ -51,7 +50,6 @@ namespace ApplicationUpdate
             string constring = "gs_new";
             XDocument doc = XDocument.Load(HttpContext.Current.Request.MapPath("~/dbCredential.xml"));
             string dataSource = doc.Descendants(constring).FirstOrDefault().Value.Trim();
-            System.Data.SqlClient.SqlConnectionStringBuilder scsb = new System.Data.SqlClient.SqlConnectionStringBuilder(dataSource);
             string connection = dataSource + ";Connect Timeout=2147483";
             return new SqlConnection(connection);
         }
@@ -106,13 +104,12 @@ namespace ApplicationUpdate
                     SqlConnection con1 = null;
                     try
                     {
-                        SqlParameter param = new SqlParameter(); ;
                         con1 = getConnectionLocal();
                         if (con1.State == ConnectionState.Closed)
                             con1.Open();
                         SqlCommand comm = new SqlCommand("[Usp_Scriptinsert]", con1);
                         comm.CommandType = System.Data.CommandType.StoredProcedure;
-                        param = comm.Parameters.Add("@targetudt", SqlDbType.Structured);
+                        SqlParameter param = comm.Parameters.Add("@targetudt", SqlDbType.Structured);
                         param.Value = ds;
 
 
@@ -168,8 +165,6 @@ namespace ApplicationUpdate
         private void fileCreation(DataRow dr)
         {
             string txtpath = Server.MapPath("RemoteSql\\myScript.sql");
-            DateTime DT = DateTime.Now;
-            string Today_DT = DT.ToString(); //converting it to a string variable.         
             StreamWriter sw_ = new StreamWriter(txtpath, true);
             sw_.Write("\r\n" + dr["DATA"].ToString());
             sw_.Close();                    
@@ -209,12 +204,11 @@ namespace ApplicationUpdate
         private void VersionUpdateOnClient()
         {
             SqlConnection con3 = getConnectionLocal();
-            SqlParameter param = new SqlParameter();
             if (con3.State == ConnectionState.Closed)
                 con3.Open();
             SqlCommand comm = new SqlCommand("[Usp_ScriptGET]", con3);
             comm.CommandType = System.Data.CommandType.StoredProcedure;
-            param = comm.Parameters.AddWithValue("@flag", "S");
+            comm.Parameters.AddWithValue("@flag", "S");
             int value;
             value = (int)comm.ExecuteScalar();
 
@@ -232,8 +226,7 @@ namespace ApplicationUpdate
                     }
                     else
                     {
-                        DataTable dtUpdate = new DataTable();
-                        dtUpdate = (DataTable)Session["MyDataTable"];
+                        DataTable dtUpdate = (DataTable)Session["MyDataTable"];
                         if (Convert.ToInt32(ViewState["ErrorCheck"]) == 0)
                         {
                             UpdationfiletempTOwwwRoot(dtUpdate);
@@ -374,8 +367,6 @@ namespace ApplicationUpdate
             XDocument doc = XDocument.Load(HttpContext.Current.Request.MapPath("~/dbCredential.xml"));
             string str1 = doc.Descendants(constring).FirstOrDefault().Value.Trim();
             string txtpath = str1 + "\\Result.txt";
-            DateTime DT = DateTime.Now;
-            string Today_DT = DT.ToString(); //converting it to a string variable.         
             StreamWriter sw_ = new StreamWriter(txtpath, true);
             sw_.Write("\r\n" + msg);
             sw_.Close();        
@@ -470,7 +461,6 @@ namespace ApplicationUpdate
 
         protected void UnZipFolder(string path,string s)
         {           
-            string removefilepath = path;
             if (File.Exists(path))
             {
                 using(ZipFile zip = ZipFile.Read(path))
@@ -478,8 +468,8 @@ namespace ApplicationUpdate
                     zip.ExtractAll(s, ExtractExistingFileAction.OverwriteSilently);
                 }                
             }
-            if (File.Exists(removefilepath))
-                File.Delete(removefilepath);
+            if (File.Exists(path))
+                File.Delete(path);
         }    
         #endregion     
     }
