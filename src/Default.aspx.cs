@@ -101,13 +101,13 @@ namespace ApplicationUpdate
             if (ds.Rows.Count > 0)
             {
                     // Insert On Local Server
-                    SqlConnection con1 = null;
+                    SqlConnection clientCon = null;
                     try
                     {
-                        con1 = getConnectionLocal();
-                        if (con1.State == ConnectionState.Closed)
-                            con1.Open();
-                        SqlCommand comm = new SqlCommand("[Usp_Scriptinsert]", con1);
+                        clientCon = getConnectionLocal();
+                        if (clientCon.State == ConnectionState.Closed)
+                            clientCon.Open();
+                        SqlCommand comm = new SqlCommand("[Usp_Scriptinsert]", clientCon);
                         comm.CommandType = System.Data.CommandType.StoredProcedure;
                         SqlParameter param = comm.Parameters.Add("@targetudt", SqlDbType.Structured);
                         param.Value = ds;
@@ -124,7 +124,7 @@ namespace ApplicationUpdate
                             ViewState["ErrorCheck"] = Convert.ToInt32(ViewState["ErrorCheck"]) + 1;
                             ScriptManager.RegisterStartupScript(this, this.GetType(), Guid.NewGuid().ToString(), "alert('Data Not Transfer...Please Try Again!!!(May be Internet Connection Lost With Server)');", true);
                         }
-                        con1.Close();
+                        clientCon.Close();
 
                         WriteInSqlFile();
                     }
@@ -135,8 +135,8 @@ namespace ApplicationUpdate
                     }
                     finally
                     {
-                        if (con1 != null)
-                            con1.Close();
+                        if (clientCon != null)
+                            clientCon.Close();
                     }                
             }
         }
@@ -147,9 +147,9 @@ namespace ApplicationUpdate
             {
                 Directory.CreateDirectory(Server.MapPath("RemoteSql"));
             }
-            SqlConnection con1 = getConnectionLocal();
+            SqlConnection con = getConnectionLocal();
             DataTable ds = new DataTable();
-            SqlDataAdapter da = new SqlDataAdapter("Usp_ScriptGET", con1);
+            SqlDataAdapter da = new SqlDataAdapter("Usp_ScriptGET", con);
             da.SelectCommand.CommandType = System.Data.CommandType.StoredProcedure;
             da.Fill(ds);
             if (File.Exists(Server.MapPath("RemoteSql\\myScript.sql")))
@@ -203,16 +203,16 @@ namespace ApplicationUpdate
 
         private void VersionUpdateOnClient()
         {
-            SqlConnection con3 = getConnectionLocal();
-            if (con3.State == ConnectionState.Closed)
-                con3.Open();
-            SqlCommand comm = new SqlCommand("[Usp_ScriptGET]", con3);
+            SqlConnection con = getConnectionLocal();
+            if (con.State == ConnectionState.Closed)
+                con.Open();
+            SqlCommand comm = new SqlCommand("[Usp_ScriptGET]", con);
             comm.CommandType = System.Data.CommandType.StoredProcedure;
             comm.Parameters.AddWithValue("@flag", "S");
             int value;
             value = (int)comm.ExecuteScalar();
 
-            con3.Close();
+            con.Close();
             ScriptManager.RegisterStartupScript(this, this.GetType(), Guid.NewGuid().ToString(), "alert('Update Successfully Completed..!!!');", true);
         }
 
