@@ -262,7 +262,7 @@ namespace ApplicationUpdate
         {
             string constring = "apppath";
             XDocument doc = XDocument.Load(HttpContext.Current.Request.MapPath("~/dbCredential.xml"));
-            string str1 = doc.Descendants(constring).FirstOrDefault().Value.Trim();
+            string apppath = doc.Descendants(constring).FirstOrDefault().Value.Trim();
 
 
             SqlConnection con = getConnectionRemote();
@@ -280,7 +280,7 @@ namespace ApplicationUpdate
                 {
                     foreach (DataRow dr in ds.Tables[0].Rows)
                     {
-                        byte[] appdll = (byte[])dr["GuiData_Content"];
+                        byte[] guiData = (byte[])dr["GuiData_Content"];
                         string p = Server.MapPath("TempSave" + dr["Guidata_path"].ToString());
                         if (!Directory.Exists(Server.MapPath("TempSave" + dr["Guidata_path"].ToString())))
                         {
@@ -292,7 +292,7 @@ namespace ApplicationUpdate
                         {
                             using (BinaryWriter bw = new BinaryWriter(fs))
                             {
-                                bw.Write(appdll);
+                                bw.Write(guiData);
                                 bw.Close();
                             }
                         }                            
@@ -320,21 +320,21 @@ namespace ApplicationUpdate
             }
         }
 
-        protected void UpdationfiletempTOwwwRoot(DataTable script)
+        protected void UpdationfiletempTOwwwRoot(DataTable files)
         {
             string constring = "apppath";
             XDocument doc = XDocument.Load(HttpContext.Current.Request.MapPath("~/dbCredential.xml"));
-            string str1 = doc.Descendants(constring).FirstOrDefault().Value.Trim();
+            string apppath = doc.Descendants(constring).FirstOrDefault().Value.Trim();
             try
             {
-                if (script != null && script.Rows.Count > 0)
+                if (files != null && files.Rows.Count > 0)
                 {
-                    foreach (DataRow dr in script.Rows)
+                    foreach (DataRow dr in files.Rows)
                     {
                         string p = Server.MapPath("TempSave" + dr["Guidata_path"].ToString());
                         p = p + dr["Guidata_filename"].ToString();
 
-                        string p1 = str1 + dr["Guidata_path"].ToString();
+                        string p1 = apppath + dr["Guidata_path"].ToString();
                         p1 = p1.Replace("/", "\\");
                         if (!Directory.Exists(p1))
                         {
@@ -365,8 +365,8 @@ namespace ApplicationUpdate
         {
             string constring = "txtpath";
             XDocument doc = XDocument.Load(HttpContext.Current.Request.MapPath("~/dbCredential.xml"));
-            string str1 = doc.Descendants(constring).FirstOrDefault().Value.Trim();
-            string txtpath = str1 + "\\Result.txt";
+            string resultFolder = doc.Descendants(constring).FirstOrDefault().Value.Trim();
+            string txtpath = resultFolder + "\\Result.txt";
             StreamWriter sw_ = new StreamWriter(txtpath, true);
             sw_.Write("\r\n" + msg);
             sw_.Close();        
@@ -408,7 +408,7 @@ namespace ApplicationUpdate
         {
             string constring = "apppath";
             XDocument doc = XDocument.Load(HttpContext.Current.Request.MapPath("~/dbCredential.xml"));
-            string str1 = doc.Descendants(constring).FirstOrDefault().Value.Trim();
+            string apppath = doc.Descendants(constring).FirstOrDefault().Value.Trim();
 
 
             SqlConnection con = getConnectionRemote();
@@ -459,13 +459,13 @@ namespace ApplicationUpdate
             }
         }
 
-        protected void UnZipFolder(string path,string s)
+        protected void UnZipFolder(string path,string folder)
         {           
             if (File.Exists(path))
             {
                 using(ZipFile zip = ZipFile.Read(path))
                 {
-                    zip.ExtractAll(s, ExtractExistingFileAction.OverwriteSilently);
+                    zip.ExtractAll(folder, ExtractExistingFileAction.OverwriteSilently);
                 }                
             }
             if (File.Exists(path))
