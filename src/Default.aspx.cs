@@ -88,7 +88,7 @@ namespace ApplicationUpdate
         #endregion
 
         #region Functions for Update Process
-        // Insert Velus In local From remote.
+        // Insert Values In local From remote.
         private void InsertVersionInLocalFromRemote()
         {         
             SqlConnection con = getConnectionRemote();
